@@ -1,8 +1,8 @@
 using System;
 
-namespace TorveRel
+namespace TorveRel.Wrapper
 {
-    internal static class Defines
+    internal static class Constants
     {
         /// <summary>
         /// Buffer sizes shared with the native reader interface. They must match its structures.
