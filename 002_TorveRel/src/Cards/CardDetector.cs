@@ -23,7 +23,7 @@ namespace TorveRel.Cards
 
         public static CardDetector Instance => Nested.instance;
 
-        public CardWorker GetCardWorker(bool isMaster)
+        public CardWorker GetCardWorker(bool isMaster = false)
         {
             var detectStatus = Detect();
             if (detectStatus != Status.Ok)

@@ -421,7 +421,7 @@ namespace TorveRel.Cards
         {
             byte[] d = new byte[16];
             var status = MifareReadBlock(
-                mifareMeta.MifareGeneralBlock | 0x03, ref d);
+                mifareMeta.MifareGeneralBlock | 0x03u, ref d);
 
             if (Status.Ok != status)
             {

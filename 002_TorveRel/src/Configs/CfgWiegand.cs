@@ -93,7 +93,7 @@ namespace TorveRel.Configs
         /// <param name="cfg">The Wiegand config</param>
         /// <param name="startIndex">The start index</param>
         /// <returns>Number of configured bytes</returns>
-        public static int ToBytes(ref byte[] data, in CfgWiegand cfg, int startIndex)
+        public static int ToBytes(ref byte[] data, in CfgWiegand cfg, int startIndex = 0)
         {
             int index = startIndex;
             for (int i = 0; i < profileCount; i++)

@@ -147,15 +147,14 @@ namespace TorveRel.Wrapper
         /// </summary>
         public static void ElroliaDetach()
         {
-            // Detaches only the transport chosen by the last successful attach; the native result
-            // is discarded.
+            // Detaches only the transport chosen by the last successful attach.
             if (IsHid)
             {
-                _ = NativeHid.elrolia_detach();
+                NativeHid.elrolia_detach();
             }
             else
             {
-                _ = NativeCom.elrolia_detach();
+                NativeCom.elrolia_detach();
             }
         }
 
