@@ -42,8 +42,6 @@ namespace TorveRel
             if (result != Status.Ok)
                 throw new ReaderException(ReaderErrors.UsbReadSoundColorError, Properties.Resources.ResourceManager.GetString(ReaderErrors.UsbReadSoundColorError.ToString()));
 
-            // The wrapper returns format before groups; GetHF4Settings and its siblings swap them
-            // back so callers always pass groups first.
             result = GetHF4Settings(out usbConfig.hf4Format.groups, out usbConfig.hf4Format.bytes);
             if (result != Status.Ok)
                 throw new ReaderException(ReaderErrors.UsbReadHf4Error, Properties.Resources.ResourceManager.GetString(ReaderErrors.UsbReadHf4Error.ToString()));
@@ -139,34 +137,34 @@ namespace TorveRel
 
         private Status GetHF4Settings(out string groups, out string format)
         {
-            return Commands.GetOutputFormat(FormatType.Hf4Format, out format, out groups);
+            return Commands.GetOutputFormat(FormatType.Hf4Format, out groups, out format);
         }
 
         private Status GetHF7Settings(out string groups, out string format)
         {
-            return Commands.GetOutputFormat(FormatType.Hf7Format, out format, out groups);
+            return Commands.GetOutputFormat(FormatType.Hf7Format, out groups, out format);
         }
 
         private Status GetLFSettings(out string groups, out string format)
         {
-            return Commands.GetOutputFormat(FormatType.LfFormat, out format, out groups);
+            return Commands.GetOutputFormat(FormatType.LfFormat, out groups, out format);
         }
 
         private Status SetHF4Settings(in string groups, in string format)
         {
-            var result = Commands.SetOutputFormat(FormatType.Hf4Format, format, groups);
+            var result = Commands.SetOutputFormat(FormatType.Hf4Format, groups, format);
             return result;
         }
 
         private Status SetHF7Settings(in string groups, in string format)
         {
-            var result = Commands.SetOutputFormat(FormatType.Hf7Format, format, groups);
+            var result = Commands.SetOutputFormat(FormatType.Hf7Format, groups, format);
             return result;
         }
 
         private Status SetLFSettings(in string groups, in string format)
         {
-            var result = Commands.SetOutputFormat(FormatType.LfFormat, format, groups);
+            var result = Commands.SetOutputFormat(FormatType.LfFormat, groups, format);
             return result;
         }
 
@@ -256,7 +254,7 @@ namespace TorveRel
             var worker = CardDetector.Instance.GetCardWorker();
             // A MifarePlus card needs a key of at least 16 bytes; shorter keys throw here rather
             // than returning false.
-            if (CardTypes.MifarePlus == CardDetector.Instance.CardType && key.Length < 16)
+            if (CardDetector.Instance.CardType >= CardTypes.MifarePlus && CardDetector.Instance.CardType <= CardTypes.MifarePlus_SX && key.Length < 16)
                 throw new ReaderException(ReaderErrors.MifarePlusKeyLengthIsWrong, Properties.Resources.ResourceManager.GetString(ReaderErrors.MifarePlusKeyLengthIsWrong.ToString()));
 
             object meta = new MifareMeta() { block = block, sector = sector, key = key, data = data};

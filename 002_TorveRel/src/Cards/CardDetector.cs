@@ -37,13 +37,13 @@ namespace TorveRel.Cards
                 return new MasterCardWorker(Uid);
             }
 
-            var isMifarePlusCard = (CardType >= CardTypes.MifarePlus_SE &&
+            var isMifarePlusCard = (CardType >= CardTypes.MifarePlus &&
                                     CardType <= CardTypes.MifarePlus_SX);
             //Return proper worker for intended card
             if (!isMaster)
             {
-                return (isMifarePlusCard) ? (CardWorker)new MifareClassicWorker(Uid)
-                                          : new MifarePlusWorker(Uid);
+                return (isMifarePlusCard) ? (CardWorker)new MifarePlusWorker(Uid)
+                                          : new MifareClassicWorker(Uid);
             }
 
             throw new ReaderException(ReaderErrors.InvalidCardType);

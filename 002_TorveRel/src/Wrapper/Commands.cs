@@ -370,7 +370,7 @@ namespace TorveRel.Wrapper
         {
             // true selects command mode; every other mode value passes false.
             bool value = Mode == ReaderOperationMode.Command;
-            return IsHid ? NativeHid.rfcom_set_mode(value) : NativeHid.rfcom_set_mode(value);
+            return IsHid ? NativeHid.rfcom_set_mode(value) : NativeCom.rfcom_set_mode(value);
         }
 
         /// <summary>
