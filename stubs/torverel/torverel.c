@@ -6,6 +6,11 @@
  * twice: PORT_COM=0 gives lib/torverel_x32.so (HID), PORT_COM=1 gives lib/torverel_com.so
  * (serial). The environment variable TORVEREL_PORT says which of the two the reader answers on:
  * hid (the default) or com; any other value means no reader is plugged in.
+ *
+ * A card lies in the reader's field when TORVEREL_CARD names its kind at start (classic-1k,
+ * plus-s, plus-se, master or ultralight-ev1), or after a test calls stub_place_card. Each kind
+ * has a fixed UID (see kinds below); its memory and keys are real, so what a job writes it later
+ * reads, and a wrong key fails.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -22,6 +27,10 @@
 #define ST_OK 0
 #define ST_READER_ERROR (-2)
 #define ST_PARAMETER_ERROR (-3)
+#define ST_ERROR (-1)
+#define ST_MFP_AUTH_ERROR 6
+#define ST_MFP_INVALID_BLOCK 9
+#define ST_MFP_CONDITIONS 11
 
 #define FORMAT_COUNT 3 /* FormatType: Hf4Format, LfFormat, Hf7Format */
 #define FORMAT_MAX 63  /* Constants.CfgFormatMaxLength */
@@ -164,4 +173,254 @@ int32_t rfcom_set_mode(int32_t extctl)
     return ST_OK;
 }
 
-/* The card in the reader's field: see the card's entry points below. */
+/* The card in the reader's field. */
+
+#define BLOCK_SIZE 16
+#define MAX_BLOCKS 128
+#define KEY_SECTOR_BASE 0x4000 /* AES key of a sector: 0x4000 + 2 * sector + key type */
+#define KEY_CARD_BASE 0x9000   /* card keys 0x9000 to 0x9003; 0x9003 switches level 1 to 3 */
+#define KEY_SWITCH_SL3 0x9003
+
+/* CardInfo of Wrapper/CardInfo.cs: packed, 78 bytes; ats is a length byte, then its bytes. */
+#pragma pack(push, 1)
+struct card_info {
+    uint8_t atqa[2];
+    uint8_t sak;
+    uint8_t size;
+    uint8_t uid[10];
+    uint8_t ats[64];
+};
+#pragma pack(pop)
+
+struct kind {
+    const char *name;
+    uint8_t sak;
+    uint8_t uid_size;
+    uint8_t uid[7];
+    uint8_t ats_len;
+    uint8_t ats[13]; /* Cards/Constants.cs: AtsMfrPlsS, AtsMfrPlsSe, MifarePlusMasterAts */
+    int blocks;      /* 0: no block memory */
+    int aes;         /* MIFARE Plus: AES keys and security levels */
+    int level;       /* security level at start */
+    uint8_t key_fill;
+};
+
+static const struct kind kinds[] = {
+    { "classic-1k", 0x08, 4, { 0x5A, 0x3C, 0x91, 0x0E }, 0, { 0 }, 64, 0, 0, 0 },
+    { "plus-s", 0x20, 7, { 0x04, 0x51, 0x2A, 0x6B, 0x1C, 0x80, 0x01 }, 11,
+      { 0x75, 0x77, 0x80, 0x02, 0xC1, 0x05, 0x2F, 0x2F, 0x00, 0x35, 0xC7 }, 128, 1, 0, 0xFF },
+    { "plus-se", 0x20, 7, { 0x04, 0x51, 0x2A, 0x6B, 0x1C, 0x80, 0x02 }, 11,
+      { 0x75, 0x77, 0x80, 0x02, 0xC1, 0x05, 0x21, 0x30, 0x00, 0x77, 0xC1 }, 128, 1, 0, 0xFF },
+    { "master", 0x20, 7, { 0x04, 0x51, 0x2A, 0x6B, 0x1C, 0x80, 0x03 }, 13,
+      { 0x75, 0x77, 0x80, 0x02, 0xC1, 0x05, 0x21, 0x30, 0x00, 0x77, 0xC1, 0xEC, 0xCF }, 128, 1, 3, 0x00 },
+    { "ultralight-ev1", 0x00, 7, { 0x04, 0x51, 0x2A, 0x6B, 0x1C, 0x80, 0x04 }, 0, { 0 }, 0, 0, 0, 0 },
+};
+
+static struct {
+    const struct kind *kind; /* NULL: no card in the field */
+    uint8_t memory[MAX_BLOCKS][BLOCK_SIZE];
+    uint8_t sector_keys[2 * MAX_BLOCKS / 4][BLOCK_SIZE];
+    uint8_t card_keys[4][BLOCK_SIZE];
+    int level;
+    int connected;
+    int authenticated;
+} card;
+
+/* Puts a fresh card of the named kind in the field; NULL takes the card away. */
+int32_t stub_place_card(const char *name)
+{
+    memset(&card, 0, sizeof card);
+    if (!name)
+        return ST_OK;
+    for (size_t i = 0; i < sizeof kinds / sizeof kinds[0]; i++) {
+        if (strcmp(kinds[i].name, name) != 0)
+            continue;
+        static const uint8_t trailer[BLOCK_SIZE] = {
+            0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x07, 0x80, 0x69, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF
+        };
+        card.kind = &kinds[i];
+        card.level = kinds[i].level;
+        for (int b = 3; b < kinds[i].blocks; b += 4)
+            memcpy(card.memory[b], trailer, BLOCK_SIZE);
+        memset(card.sector_keys, kinds[i].key_fill, sizeof card.sector_keys);
+        memset(card.card_keys, kinds[i].key_fill, sizeof card.card_keys);
+        return ST_OK;
+    }
+    return ST_PARAMETER_ERROR;
+}
+
+__attribute__((constructor)) static void place_card_from_environment(void)
+{
+    stub_place_card(getenv("TORVEREL_CARD"));
+}
+
+static uint8_t *aes_key(uint32_t key_no)
+{
+    if (key_no >= KEY_SECTOR_BASE && key_no < KEY_SECTOR_BASE + 2 * (uint32_t)card.kind->blocks / 4)
+        return card.sector_keys[key_no - KEY_SECTOR_BASE];
+    if (key_no >= KEY_CARD_BASE && key_no <= KEY_SWITCH_SL3)
+        return card.card_keys[key_no - KEY_CARD_BASE];
+    return NULL;
+}
+
+static int32_t connect_card(struct card_info *info)
+{
+    NEED_ATTACH();
+    if (!card.kind)
+        return ST_ERROR;
+    memset(info, 0, sizeof *info);
+    info->atqa[0] = card.kind->uid_size == 4 ? 0x04 : 0x44;
+    info->sak = card.kind->sak;
+    info->size = card.kind->uid_size;
+    memcpy(info->uid, card.kind->uid, card.kind->uid_size);
+    info->ats[0] = card.kind->ats_len;
+    memcpy(info->ats + 1, card.kind->ats, card.kind->ats_len);
+    card.connected = 1;
+    card.authenticated = 0;
+    return ST_OK;
+}
+
+int32_t rfcom_connect(struct card_info *info)
+{
+    return connect_card(info);
+}
+
+int32_t rfcom_select(uint32_t uid_size, const uint8_t *uid, struct card_info *info)
+{
+    NEED_ATTACH();
+    if (!card.kind || uid_size != card.kind->uid_size || memcmp(uid, card.kind->uid, uid_size) != 0)
+        return ST_ERROR;
+    return connect_card(info);
+}
+
+int32_t rfcom_disconnect(void)
+{
+    NEED_ATTACH();
+    card.connected = card.authenticated = 0;
+    return ST_OK;
+}
+
+int32_t rfcom_RF_off(void)
+{
+    return rfcom_disconnect();
+}
+
+#define NEED_CARD() do { NEED_ATTACH(); if (!card.kind || !card.connected) return ST_ERROR; } while (0)
+
+int32_t rfcom_set_L4(uint8_t *ats)
+{
+    NEED_CARD();
+    if (!card.kind->ats_len)
+        return ST_ERROR;
+    ats[0] = card.kind->ats_len;
+    memcpy(ats + 1, card.kind->ats, card.kind->ats_len);
+    return ST_OK;
+}
+
+/* Only the Ultralight EV1 answers a raw command: GET_VERSION (0x60). */
+int32_t rfcom_raw_command(uint16_t txlen, const uint8_t *tx, uint32_t *rxlen, uint8_t *rx)
+{
+    static const uint8_t version[8] = { 0x00, 0x04, 0x03, 0x01, 0x01, 0x00, 0x0B, 0x03 };
+    *rxlen = 0;
+    NEED_CARD();
+    if (strcmp(card.kind->name, "ultralight-ev1") != 0 || txlen != 1 || tx[0] != 0x60)
+        return ST_ERROR;
+    memcpy(rx, version, sizeof version);
+    *rxlen = sizeof version;
+    return ST_OK;
+}
+
+void rfcom_gen_shared(uint8_t *shared, uint8_t *public_key)
+{
+    FILE *random = fopen("/dev/urandom", "rb");
+    size_t got = 0;
+    if (random) {
+        got = fread(shared, 1, 24, random) + fread(public_key, 1, 25, random);
+        fclose(random);
+    }
+    if (got != 49)
+        fprintf(stderr, "reader (%s): no random source for the shared key\n", PORT_NAME);
+}
+
+/* Crypto1: the key is compared with key A (bytes 0-5) or key B (10-15) of the block's trailer. */
+int32_t mf_auth_cls(uint32_t blk, int32_t key_type, const uint8_t *key)
+{
+    NEED_CARD();
+    card.authenticated = 0;
+    if (card.kind->aes || blk >= (uint32_t)card.kind->blocks)
+        return ST_ERROR;
+    const uint8_t *trailer = card.memory[blk | 3];
+    if (memcmp(key, trailer + (key_type ? 10 : 0), 6) != 0)
+        return ST_ERROR;
+    card.authenticated = 1;
+    return ST_OK;
+}
+
+int32_t mf_auth_aes(uint32_t key_no, const uint8_t *key)
+{
+    NEED_CARD();
+    card.authenticated = 0;
+    if (!card.kind->aes || card.level == 0 || (card.level == 1 && key_no != KEY_SWITCH_SL3))
+        return ST_MFP_CONDITIONS;
+    const uint8_t *stored = aes_key(key_no);
+    if (!stored)
+        return ST_MFP_INVALID_BLOCK;
+    if (memcmp(key, stored, BLOCK_SIZE) != 0)
+        return ST_MFP_AUTH_ERROR;
+    if (card.level == 1)
+        card.level = 3; /* the card starts over at level 3, not authenticated */
+    else
+        card.authenticated = 1;
+    return ST_OK;
+}
+
+int32_t mf_read_block(uint32_t blk, uint8_t *data)
+{
+    NEED_CARD();
+    if (!card.authenticated || blk >= (uint32_t)card.kind->blocks)
+        return ST_ERROR;
+    memcpy(data, card.memory[blk], BLOCK_SIZE);
+    return ST_OK;
+}
+
+int32_t mf_write_block(uint32_t blk, const uint8_t *data)
+{
+    NEED_CARD();
+    uint8_t *target = blk < (uint32_t)card.kind->blocks ? card.memory[blk]
+                    : card.kind->aes ? aes_key(blk) : NULL;
+    if (!card.authenticated || !target)
+        return ST_ERROR;
+    memcpy(target, data, BLOCK_SIZE);
+    return ST_OK;
+}
+
+/* Personalization at security level 0: any block or AES key may be written without a key. */
+int32_t mfp_write_perso(uint32_t blk, const uint8_t *data)
+{
+    NEED_CARD();
+    if (!card.kind->aes || card.level == 1)
+        return ST_ERROR;
+    if (card.level == 3)
+        return ST_MFP_CONDITIONS;
+    uint8_t *target = blk < (uint32_t)card.kind->blocks ? card.memory[blk] : aes_key(blk);
+    if (!target)
+        return ST_MFP_INVALID_BLOCK;
+    memcpy(target, data, BLOCK_SIZE);
+    return ST_OK;
+}
+
+int32_t mfp_commit_perso(void)
+{
+    NEED_CARD();
+    if (!card.kind->aes || card.level != 0)
+        return ST_MFP_CONDITIONS;
+    card.level = 1;
+    return ST_OK;
+}
+
+/* Sectors 0-31 hold 4 blocks, the later ones 16 (Cards/MifareClassicWorker.cs, MifareUtil). */
+uint16_t mfp_calc_keyno(uint16_t blk, int32_t key_type)
+{
+    unsigned sector = blk < 128 ? blk / 4u : 32u + (blk - 128u) / 16u;
+    return (uint16_t)(KEY_SECTOR_BASE + 2 * sector + (key_type ? 1 : 0));
+}
