@@ -263,6 +263,13 @@ static uint8_t *aes_key(uint32_t key_no)
     return NULL;
 }
 
+/* The card's ATS as the reader gives it: a length byte, then its bytes. */
+static void put_ats(uint8_t *ats)
+{
+    ats[0] = card.kind->ats_len;
+    memcpy(ats + 1, card.kind->ats, card.kind->ats_len);
+}
+
 static int32_t connect_card(struct card_info *info)
 {
     NEED_ATTACH();
@@ -273,8 +280,7 @@ static int32_t connect_card(struct card_info *info)
     info->sak = card.kind->sak;
     info->size = card.kind->uid_size;
     memcpy(info->uid, card.kind->uid, card.kind->uid_size);
-    info->ats[0] = card.kind->ats_len;
-    memcpy(info->ats + 1, card.kind->ats, card.kind->ats_len);
+    put_ats(info->ats);
     card.connected = 1;
     card.authenticated = 0;
     return ST_OK;
@@ -312,8 +318,7 @@ int32_t rfcom_set_L4(uint8_t *ats)
     NEED_CARD();
     if (!card.kind->ats_len)
         return ST_ERROR;
-    ats[0] = card.kind->ats_len;
-    memcpy(ats + 1, card.kind->ats, card.kind->ats_len);
+    put_ats(ats);
     return ST_OK;
 }
 
