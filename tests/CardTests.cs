@@ -69,6 +69,23 @@ public class CardTests : IDisposable
         Assert.Equal(again, read);
     }
 
+    [Theory]
+    [InlineData("classic-4k", 6)]
+    [InlineData("plus-s", 16)]
+    public void BlockOfSixteenBlockSectorReadsBackOnlyWithItsNewKey(string kind, int keyLength)
+    {
+        stub_place_card(kind);
+        var key = AesKey[..keyLength];
+        // Block 3 is a data block here; read as a trailer, these bytes would deny all access.
+        var data = Converters.StringToByteArray(new string('F', 32));
+
+        Assert.True(reader.WriteMifareCard(3, 33, key, data));
+        Assert.True(reader.ReadMifareCard(3, 33, key, out var read));
+        Assert.Equal(data, read);
+
+        Assert.Throws<ReaderException>(() => reader.ReadMifareCard(3, 33, new byte[keyLength], out _));
+    }
+
     [Fact]
     public void ShortKeyOnPlusCardIsRefused()
     {

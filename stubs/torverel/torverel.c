@@ -8,9 +8,9 @@
  * hid (the default) or com; any other value means no reader is plugged in.
  *
  * A card lies in the reader's field when TORVEREL_CARD names its kind at start (classic-1k,
- * plus-s, plus-se, master or ultralight-ev1), or after a test calls stub_place_card. Each kind
- * has a fixed UID (see kinds below); its memory and keys are real, so what a job writes it later
- * reads, and a wrong key fails.
+ * classic-4k, plus-s, plus-se, master or ultralight-ev1), or after a test calls stub_place_card.
+ * Each kind has a fixed UID (see kinds below); its memory and keys are real, so what a job writes
+ * it later reads, and a wrong key fails.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -176,7 +176,8 @@ int32_t rfcom_set_mode(int32_t extctl)
 /* The card in the reader's field. */
 
 #define BLOCK_SIZE 16
-#define MAX_BLOCKS 128
+#define MAX_BLOCKS 256
+#define MAX_SECTORS 40
 #define KEY_SECTOR_BASE 0x4000 /* AES key of a sector: 0x4000 + 2 * sector + key type */
 #define KEY_CARD_BASE 0x9000   /* card keys 0x9000 to 0x9003; 0x9003 switches level 1 to 3 */
 #define KEY_SWITCH_SL3 0x9003
@@ -207,8 +208,9 @@ struct kind {
 
 static const struct kind kinds[] = {
     { "classic-1k", 0x08, 4, { 0x5A, 0x3C, 0x91, 0x0E }, 0, { 0 }, 64, 0, 0, 0 },
+    { "classic-4k", 0x18, 4, { 0x5A, 0x3C, 0x91, 0x4F }, 0, { 0 }, 256, 0, 0, 0 },
     { "plus-s", 0x20, 7, { 0x04, 0x51, 0x2A, 0x6B, 0x1C, 0x80, 0x01 }, 11,
-      { 0x75, 0x77, 0x80, 0x02, 0xC1, 0x05, 0x2F, 0x2F, 0x00, 0x35, 0xC7 }, 128, 1, 0, 0xFF },
+      { 0x75, 0x77, 0x80, 0x02, 0xC1, 0x05, 0x2F, 0x2F, 0x00, 0x35, 0xC7 }, 256, 1, 0, 0xFF },
     { "plus-se", 0x20, 7, { 0x04, 0x51, 0x2A, 0x6B, 0x1C, 0x80, 0x02 }, 11,
       { 0x75, 0x77, 0x80, 0x02, 0xC1, 0x05, 0x21, 0x30, 0x00, 0x77, 0xC1 }, 128, 1, 0, 0xFF },
     { "master", 0x20, 7, { 0x04, 0x51, 0x2A, 0x6B, 0x1C, 0x80, 0x03 }, 13,
@@ -219,12 +221,24 @@ static const struct kind kinds[] = {
 static struct {
     const struct kind *kind; /* NULL: no card in the field */
     uint8_t memory[MAX_BLOCKS][BLOCK_SIZE];
-    uint8_t sector_keys[2 * MAX_BLOCKS / 4][BLOCK_SIZE];
+    uint8_t sector_keys[2 * MAX_SECTORS][BLOCK_SIZE];
     uint8_t card_keys[4][BLOCK_SIZE];
     int level;
     int connected;
     int authenticated;
 } card;
+
+/* Sectors 0-31 hold 4 blocks, the later ones 16 (Cards/MifareClassicWorker.cs, MifareUtil); the
+ * last block of a sector is its trailer. */
+static uint32_t sector_of(uint32_t blk)
+{
+    return blk < 128 ? blk / 4u : 32u + (blk - 128u) / 16u;
+}
+
+static uint32_t trailer_of(uint32_t blk)
+{
+    return blk | (blk < 128 ? 3u : 15u);
+}
 
 /* Puts a fresh card of the named kind in the field; NULL takes the card away. */
 int32_t stub_place_card(const char *name)
@@ -240,7 +254,7 @@ int32_t stub_place_card(const char *name)
         };
         card.kind = &kinds[i];
         card.level = kinds[i].level;
-        for (int b = 3; b < kinds[i].blocks; b += 4)
+        for (uint32_t b = 3; b < (uint32_t)kinds[i].blocks; b = trailer_of(b + 1))
             memcpy(card.memory[b], trailer, BLOCK_SIZE);
         memset(card.sector_keys, kinds[i].key_fill, sizeof card.sector_keys);
         memset(card.card_keys, kinds[i].key_fill, sizeof card.card_keys);
@@ -256,7 +270,7 @@ __attribute__((constructor)) static void place_card_from_environment(void)
 
 static uint8_t *aes_key(uint32_t key_no)
 {
-    if (key_no >= KEY_SECTOR_BASE && key_no < KEY_SECTOR_BASE + 2 * (uint32_t)card.kind->blocks / 4)
+    if (key_no >= KEY_SECTOR_BASE && key_no < KEY_SECTOR_BASE + 2 * sector_of(card.kind->blocks))
         return card.sector_keys[key_no - KEY_SECTOR_BASE];
     if (key_no >= KEY_CARD_BASE && key_no <= KEY_SWITCH_SL3)
         return card.card_keys[key_no - KEY_CARD_BASE];
@@ -354,7 +368,7 @@ int32_t mf_auth_cls(uint32_t blk, int32_t key_type, const uint8_t *key)
     card.authenticated = 0;
     if (card.kind->aes || blk >= (uint32_t)card.kind->blocks)
         return ST_ERROR;
-    const uint8_t *trailer = card.memory[blk | 3];
+    const uint8_t *trailer = card.memory[trailer_of(blk)];
     if (memcmp(key, trailer + (key_type ? 10 : 0), 6) != 0)
         return ST_ERROR;
     card.authenticated = 1;
@@ -423,9 +437,7 @@ int32_t mfp_commit_perso(void)
     return ST_OK;
 }
 
-/* Sectors 0-31 hold 4 blocks, the later ones 16 (Cards/MifareClassicWorker.cs, MifareUtil). */
 uint16_t mfp_calc_keyno(uint16_t blk, int32_t key_type)
 {
-    unsigned sector = blk < 128 ? blk / 4u : 32u + (blk - 128u) / 16u;
-    return (uint16_t)(KEY_SECTOR_BASE + 2 * sector + (key_type ? 1 : 0));
+    return (uint16_t)(KEY_SECTOR_BASE + 2 * sector_of(blk) + (key_type ? 1 : 0));
 }

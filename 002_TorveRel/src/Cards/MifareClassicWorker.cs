@@ -277,9 +277,9 @@ internal class MifareClassicWorker : CardWorker
         Array.Copy(new byte[] { 255, 7, 128, 105 }, 0, keyBuf, 6, 4);
         Array.Copy(mifareMeta.key, 0, keyBuf, 10, 6);
 
-        // OR with 3 addresses block 3 of the sector, its trailer. This holds only for the 4-block
-        // sectors below sector 32.
-        status = Wrapper.Commands.MifareWriteBlock(mifareMeta.MifareGeneralBlock | 3u, in keyBuf);
+        // OR with 3 addresses block 3 of a 4-block sector, its trailer; from sector 32 on, the
+        // trailer is block 15.
+        status = Wrapper.Commands.MifareWriteBlock(mifareMeta.MifareGeneralBlock | (mifareMeta.sector < 32 ? 3u : 15u), in keyBuf);
         if (status != Status.Ok)
         {
             _log.Warning("mifare classic: write new keys failed: Failed to write new keys.");
@@ -359,7 +359,7 @@ internal class MifareClassicWorker : CardWorker
     private Status GetAccessBytes(in MifareMeta mifareMeta, out byte[]? accessBytes)
     {
         var buffer = new byte[16];
-        var status = Wrapper.Commands.MifareReadBlock(mifareMeta.MifareGeneralBlock | 3u, ref buffer);
+        var status = Wrapper.Commands.MifareReadBlock(mifareMeta.MifareGeneralBlock | (mifareMeta.sector < 32 ? 3u : 15u), ref buffer);
         if (status != Status.Ok)
         {
             accessBytes = null;

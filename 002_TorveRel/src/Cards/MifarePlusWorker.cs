@@ -421,7 +421,7 @@ namespace TorveRel.Cards
         {
             byte[] d = new byte[16];
             var status = MifareReadBlock(
-                mifareMeta.MifareGeneralBlock | 0x03u, ref d);
+                mifareMeta.MifareGeneralBlock | (mifareMeta.sector < 0x20 ? 0x03u : 0x0Fu), ref d);
 
             if (Status.Ok != status)
             {
