@@ -43,11 +43,13 @@ public class ReaderTests : IDisposable
     {
         Assert.True(reader.IsOpen);
         Assert.True(reader.IsConnected);
+        Assert.False(reader.Open());
 
         reader.Close();
 
         Assert.False(reader.IsOpen);
         Assert.False(reader.IsConnected);
+        Assert.True(reader.Open());
     }
 
     [Fact]

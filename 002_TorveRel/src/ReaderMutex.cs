@@ -12,9 +12,13 @@ namespace TorveRel
         public ReaderMutex()
         {
             // The fixed name is shared system-wide; if the mutex already existed, another holder
-            // has the reader and this constructor throws.
+            // has the reader, so the handle just opened is closed and this constructor throws.
             _mutex = new Mutex(false, "ReaderLockAttach", out _createdNew);
-            if (!_createdNew) throw new ReaderException(ReaderErrors.AllreadyAttached);
+            if (!_createdNew)
+            {
+                _mutex.Dispose();
+                throw new ReaderException(ReaderErrors.AllreadyAttached);
+            }
         }
 
         ~ReaderMutex()
