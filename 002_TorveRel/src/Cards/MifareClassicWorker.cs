@@ -76,6 +76,15 @@ internal static class MifareUtil
 
         return BlockBoundary + (sector - SectorBoundary) * BlockCountAfterBoundary + block;
     }
+
+    /// <summary>
+    /// The last block of a sector is its trailer: block 3 below sector 32, block 15 from there on.
+    /// </summary>
+    public static uint GetTrailerBlock(uint sector)
+    {
+        var blockCount = sector < SectorBoundary ? BlockCountBeforeBoundary : BlockCountAfterBoundary;
+        return GetRealBlock(in sector, blockCount - 1);
+    }
 }
 
 internal class MifareClassicWorker : CardWorker
@@ -277,9 +286,7 @@ internal class MifareClassicWorker : CardWorker
         Array.Copy(new byte[] { 255, 7, 128, 105 }, 0, keyBuf, 6, 4);
         Array.Copy(mifareMeta.key, 0, keyBuf, 10, 6);
 
-        // OR with 3 addresses block 3 of a 4-block sector, its trailer; from sector 32 on, the
-        // trailer is block 15.
-        status = Wrapper.Commands.MifareWriteBlock(mifareMeta.MifareGeneralBlock | (mifareMeta.sector < 32 ? 3u : 15u), in keyBuf);
+        status = Wrapper.Commands.MifareWriteBlock(MifareUtil.GetTrailerBlock(mifareMeta.sector), in keyBuf);
         if (status != Status.Ok)
         {
             _log.Warning("mifare classic: write new keys failed: Failed to write new keys.");
@@ -359,7 +366,7 @@ internal class MifareClassicWorker : CardWorker
     private Status GetAccessBytes(in MifareMeta mifareMeta, out byte[]? accessBytes)
     {
         var buffer = new byte[16];
-        var status = Wrapper.Commands.MifareReadBlock(mifareMeta.MifareGeneralBlock | (mifareMeta.sector < 32 ? 3u : 15u), ref buffer);
+        var status = Wrapper.Commands.MifareReadBlock(MifareUtil.GetTrailerBlock(mifareMeta.sector), ref buffer);
         if (status != Status.Ok)
         {
             accessBytes = null;

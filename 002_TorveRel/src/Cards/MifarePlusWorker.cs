@@ -421,7 +421,7 @@ namespace TorveRel.Cards
         {
             byte[] d = new byte[16];
             var status = MifareReadBlock(
-                mifareMeta.MifareGeneralBlock | (mifareMeta.sector < 0x20 ? 0x03u : 0x0Fu), ref d);
+                MifareUtil.GetTrailerBlock(mifareMeta.sector), ref d);
 
             if (Status.Ok != status)
             {
