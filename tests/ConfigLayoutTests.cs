@@ -81,4 +81,13 @@ public class ConfigLayoutTests
         var cfg = new CfgSecurity { MifareGeneralBlock = general };
         Assert.Equal((sector, block), (cfg.sector, cfg.block));
     }
+
+    [Fact]
+    public void CipurseFileAttributesMarshalAsDescriptorThenDfOrEf()
+    {
+        // The type is what cps_read_attr fills in: the descriptor byte, then the larger DF part.
+        var type = typeof(Reader).Assembly.GetType("TorveRel.Wrapper.FileAttributes");
+
+        Assert.Equal(1 + 98, System.Runtime.InteropServices.Marshal.SizeOf(type));
+    }
 }

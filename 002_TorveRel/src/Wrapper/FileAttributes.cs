@@ -18,7 +18,7 @@ namespace TorveRel.Wrapper
     };
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    internal struct DfAttrs
+    internal unsafe struct DfAttrs
     {
         public byte type;
         public Int16 fid;
@@ -26,32 +26,29 @@ namespace TorveRel.Wrapper
         public byte num_sfid;
         public byte num_keys;
         public Int16 smr;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 9)]
-        public byte[] art;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 56)]
-        public byte[] kattr;
+        public fixed byte art[9];
+        public fixed byte kattr[56];
         public byte name_len;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-        public byte[] name;
+        public fixed byte name[16];
         public UInt32 totmem;
         public UInt32 freemem;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    internal struct EfAttrs
+    internal unsafe struct EfAttrs
     {
         public byte sfid;
         public Int16 fid;
         public Int16 size;
         public byte num_keys;
         public Int16 smr;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 9)]
-        public byte[] art;
+        public fixed byte art[9];
     }
 
     /// <summary>
     /// The DF and EF attributes share offset 1, after the descriptor byte. Which one is valid
-    /// depends on fd, for example FdDf for a directory.
+    /// depends on fd, for example FdDf for a directory. Their arrays are fixed buffers, since
+    /// array references cannot overlap.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Pack = 1)]
     internal struct FileAttributes
