@@ -316,12 +316,16 @@ namespace TorveRel.Wrapper
             // array makes Marshal.Copy throw, and extra bytes are ignored.
             ushort len = crypto == 0 ? (ushort)6 : (ushort)16;
             IntPtr destination = Marshal.AllocHGlobal(len);
-            Marshal.Copy(key, 0, destination, len);
-            var result = IsHid ? NativeHid.cfg_set_key(crypto, keyType, block, dataLength, destination) : NativeCom.cfg_set_key(crypto, keyType, block, dataLength, destination);
-            // The buffer is freed only after the native call returns; an exception thrown by the
-            // call leaves it allocated.
-            Marshal.FreeHGlobal(destination);
-            return result;
+            try
+            {
+                Marshal.Copy(key, 0, destination, len);
+                return IsHid ? NativeHid.cfg_set_key(crypto, keyType, block, dataLength, destination) : NativeCom.cfg_set_key(crypto, keyType, block, dataLength, destination);
+            }
+            finally
+            {
+                // Freed also when the copy or the native call throws.
+                Marshal.FreeHGlobal(destination);
+            }
         }
 
         /// <summary>
@@ -381,23 +385,29 @@ namespace TorveRel.Wrapper
         public static void GenerateMcKey(ref byte[] sharedKey, ref byte[] publicKey)
         {
             // Shared key is 24 bytes and public key 25 bytes; both ref arrays must be at least
-            // that long or Marshal.Copy throws. The native status is discarded and the buffers are
-            // copied regardless.
+            // that long or Marshal.Copy throws. The native call returns no status, and the buffers
+            // are copied regardless.
             IntPtr outsharedKey = Marshal.AllocHGlobal(24);
             IntPtr outpublicKey = Marshal.AllocHGlobal(24 + 1);
-            if (IsHid)
+            try
             {
-                NativeHid.rfcom_gen_shared(outsharedKey, outpublicKey);
-            }
-            else
-            {
-                NativeCom.rfcom_gen_shared(outsharedKey, outpublicKey);
-            }
+                if (IsHid)
+                {
+                    NativeHid.rfcom_gen_shared(outsharedKey, outpublicKey);
+                }
+                else
+                {
+                    NativeCom.rfcom_gen_shared(outsharedKey, outpublicKey);
+                }
 
-            Marshal.Copy(outsharedKey, sharedKey, 0, 24);
-            Marshal.Copy(outpublicKey, publicKey, 0, 24 + 1);
-            Marshal.FreeHGlobal(outsharedKey);
-            Marshal.FreeHGlobal(outpublicKey);
+                Marshal.Copy(outsharedKey, sharedKey, 0, 24);
+                Marshal.Copy(outpublicKey, publicKey, 0, 24 + 1);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(outsharedKey);
+                Marshal.FreeHGlobal(outpublicKey);
+            }
         }
 
         private static Status RfcomConnect(ref CardInfo cardInfo)
@@ -628,12 +638,17 @@ namespace TorveRel.Wrapper
         public static Status CipurseAuth(ushort keyNo, byte[] key)
         {
             IntPtr destination = Marshal.AllocHGlobal(16);
-            // The key must be at least 16 bytes, otherwise Marshal.Copy throws; only the first 16
-            // are sent.
-            Marshal.Copy(key, 0, destination, 16);
-            var result = IsHid ? NativeHid.cps_auth(keyNo, destination) : NativeCom.cps_auth(keyNo, destination);
-            Marshal.FreeHGlobal(destination);
-            return result;
+            try
+            {
+                // The key must be at least 16 bytes, otherwise Marshal.Copy throws; only the first
+                // 16 are sent.
+                Marshal.Copy(key, 0, destination, 16);
+                return IsHid ? NativeHid.cps_auth(keyNo, destination) : NativeCom.cps_auth(keyNo, destination);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(destination);
+            }
         }
 
         public static Status CipurseReadBinary(byte[] data, ushort len, ushort offset, CipurseProtectType type)
@@ -689,11 +704,16 @@ namespace TorveRel.Wrapper
         public static Status CipurseWriteKey(ushort keyNumber, byte[] key, byte addl, CipurseProtectType type)
         {
             IntPtr destination = Marshal.AllocHGlobal(16);
-            // The key must be at least 16 bytes; only the first 16 are sent.
-            Marshal.Copy(key, 0, destination, 16);
-            var result = IsHid ? NativeHid.cps_write_key(keyNumber, destination, addl, type) : NativeCom.cps_write_key(keyNumber, destination, addl, type);
-            Marshal.FreeHGlobal(destination);
-            return result;
+            try
+            {
+                // The key must be at least 16 bytes; only the first 16 are sent.
+                Marshal.Copy(key, 0, destination, 16);
+                return IsHid ? NativeHid.cps_write_key(keyNumber, destination, addl, type) : NativeCom.cps_write_key(keyNumber, destination, addl, type);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(destination);
+            }
         }
 
         public static Status CipurseCreateAdf(CipurseType apptype, ushort fid, byte nbEF, byte nbSFID, byte nbKeys, string name, CipurseProtectType type)
