@@ -23,11 +23,11 @@ internal class Encryptable
     
     internal byte[] Decrypt(in byte[] data, int dataLength, in byte[] key)
     {
-        var aes = Aes.Create();
+        using var aes = Aes.Create();
         aes.Padding = PaddingMode.None;
         aes.Key = key;
         aes.Mode = CipherMode.ECB;
-        var decryptor = aes.CreateDecryptor();
+        using var decryptor = aes.CreateDecryptor();
         return decryptor.TransformFinalBlock(data, 0, dataLength);
     }
 
@@ -38,12 +38,12 @@ internal class Encryptable
     
     internal byte[] Encrypt(in byte[] data, int dataLength, in byte[] key)
     {
-        var aes = Aes.Create();
+        using var aes = Aes.Create();
         aes.Key = key;
         aes.Mode = CipherMode.ECB;
         aes.Padding = PaddingMode.None;
         byte[] encrypted;
-        var encryptor = aes.CreateEncryptor();
+        using var encryptor = aes.CreateEncryptor();
         using (var msEncrypt = new MemoryStream())
         using (var csEncrypt = new CryptoStream(msEncrypt,
             encryptor, CryptoStreamMode.Write))
@@ -61,12 +61,12 @@ internal class Encryptable
         {
             return null;
         }
-        var md5 = MD5.Create();
+        using var md5 = MD5.Create();
         var uid = Encoding.ASCII.GetBytes("ELROLIA");
-        var a = Aes.Create();
+        using var a = Aes.Create();
         a.Key = md5.ComputeHash(Encoding.ASCII.GetBytes(passwd));
         a.Mode = CipherMode.ECB;
-        var encryptor = a.CreateEncryptor();
+        using var encryptor = a.CreateEncryptor();
         using (var encryptedClicksStream = new MemoryStream())
         using (var encryptor_transform_stream = new CryptoStream(
             encryptedClicksStream, encryptor, CryptoStreamMode.Write))
