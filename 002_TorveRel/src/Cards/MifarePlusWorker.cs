@@ -214,7 +214,10 @@ namespace TorveRel.Cards
             }
             if (Status.Ok == status)
             {
-                MifarePlusCommitPerso();
+                status = MifarePlusCommitPerso();
+            }
+            if (Status.Ok == status)
+            {
                 status = CardConnect(out var cardInfo, Uid);
                 if (Status.Ok != status)
                 {
