@@ -12,7 +12,7 @@ public class UtilTests
         Assert.True(first.cmp(1, new byte[] { 1, 2, 3 }, 3));
         Assert.False(first.cmp(1, new byte[] { 1, 2, 4 }, 3));
         Assert.Throws<ArgumentOutOfRangeException>(() => first.cmp(new byte[] { 9, 1 }, 3));
-        Assert.False(new byte[] { 1, 2 }.cmp(new byte[] { 1, 2, 3 }, 2));
+        Assert.True(new byte[] { 1, 2 }.cmp(new byte[] { 1, 2, 3 }, 2));
     }
 
     [Fact]

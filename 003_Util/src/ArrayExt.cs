@@ -23,9 +23,8 @@ namespace Util
             if (second.Count() < count) {
                 throw new ArgumentOutOfRangeException();
             }
-            // False whenever first is shorter than the whole of second, even if the compared
-            // window would fit.
-            if (first.Count() < startIndex + count || first.Count() < second.Count()) {
+            // False when the compared window does not fit in first.
+            if (first.Count() < startIndex + count) {
                 return false;
             }
             var comparer = EqualityComparer<TSource>.Default;
